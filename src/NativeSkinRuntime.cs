@@ -70,7 +70,7 @@ namespace VaMMorphOptimizer
 
         internal static void Dispose()
         {
-            if (_harmony != null) _harmony.UnpatchSelf();
+            if (_harmony != null) _harmony.UnpatchAll(_harmony.Id);
             _harmony = null;
             SkinMeshPartPatch.DisposeAll();
         }

@@ -135,7 +135,7 @@ public sealed class MorphOptimizerPlugin : BaseUnityPlugin
 		}
 		if (_harmony != null)
 		{
-			_harmony.UnpatchSelf();
+			_harmony.UnpatchAll(_harmony.Id);
 		}
 	}
 }
