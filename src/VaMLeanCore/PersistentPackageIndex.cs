@@ -20,7 +20,7 @@ namespace VaMMorphOptimizer
         private static Dictionary<string, IndexedPackage> _packages;
         private static HashSet<string> _seen;
         private static bool _dirty;
-        private static int _restored, _scanned, _metadataRestored, _zipOpens;
+        private static int _restored, _scanned, _metadataRestored;
         private static long _refreshStarted;
 
         internal static void BeginRefresh()
@@ -254,7 +254,6 @@ namespace VaMMorphOptimizer
                 try
                 {
                     Set(package, "ZipFile", new ZipFile(package.FullPath));
-                    _zipOpens++;
                 }
                 catch (Exception ex)
                 {

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
-using System.Text;
 using BepInEx.Bootstrap;
 using UnityEngine;
 using Xunit;
