@@ -129,8 +129,6 @@ namespace MVR.FileManagement
             Path = path.Replace('/', '\\');
             FullPath = System.IO.Path.GetFullPath(path.Replace('\\', '/'));
             Group = group;
-            Creator = creator;
-            Name = name;
             Version = version;
             Scan();
         }
@@ -139,8 +137,6 @@ namespace MVR.FileManagement
         public string Path { get; protected set; }
         public string FullPath { get; protected set; }
         public VarPackageGroup Group { get; protected set; }
-        public string Creator { get; protected set; }
-        public string Name { get; protected set; }
         public int Version { get; protected set; }
         public long Size { get; protected set; }
         public DateTime LastWriteTime { get; protected set; }

@@ -184,14 +184,12 @@ public class JSONStorableParam
 
 public class JSONStorableFloat : JSONStorableParam
 {
-    public float val, min, max;
+    public float val;
 
     public JSONStorableFloat(string paramName, float startingValue, float minValue, float maxValue)
     {
         name = paramName;
         val = startingValue;
-        min = minValue;
-        max = maxValue;
     }
 }
 
