@@ -8,6 +8,7 @@ using BepInEx;
 using HarmonyLib;
 using ICSharpCode.SharpZipLib.Zip;
 using MVR.FileManagement;
+using static VaMMorphOptimizer.PersistentMorphDescriptorIndex;
 
 namespace VaMMorphOptimizer
 {
@@ -408,9 +409,6 @@ namespace VaMMorphOptimizer
             if (count < 0 || count > maximum) throw new InvalidDataException("Invalid package index count " + count);
             return count;
         }
-        private static void WriteNullable(BinaryWriter writer, string value) { writer.Write(value != null); if (value != null) writer.Write(value); }
-        private static string ReadNullable(BinaryReader reader) { return reader.ReadBoolean() ? reader.ReadString() : null; }
-        private static string NormalizePath(string path) { return Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar); }
         private static string ElapsedMilliseconds(long started) { return ((Stopwatch.GetTimestamp() - started) * 1000.0 / Stopwatch.Frequency).ToString("F1"); }
         private static string GetIndexPath()
         {

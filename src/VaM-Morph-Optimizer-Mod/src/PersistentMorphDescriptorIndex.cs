@@ -415,9 +415,9 @@ namespace VaMMorphOptimizer
             if (count < 0 || count > maximum) throw new InvalidDataException("Invalid morph index count " + count);
             return count;
         }
-        private static void WriteNullable(BinaryWriter writer, string value) { writer.Write(value != null); if (value != null) writer.Write(value); }
-        private static string ReadNullable(BinaryReader reader) { return reader.ReadBoolean() ? reader.ReadString() : null; }
-        private static string NormalizePath(string path) { return Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar); }
+        internal static void WriteNullable(BinaryWriter writer, string value) { writer.Write(value != null); if (value != null) writer.Write(value); }
+        internal static string ReadNullable(BinaryReader reader) { return reader.ReadBoolean() ? reader.ReadString() : null; }
+        internal static string NormalizePath(string path) { return Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar); }
         private static string GetIndexPath()
         {
             string cachePath = Paths.CachePath;
