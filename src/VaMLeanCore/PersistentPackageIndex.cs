@@ -133,6 +133,7 @@ namespace VaMMorphOptimizer
             }
         }
 
+        // Records what VaM scanned; TryHydrate, which runs first, has already marked the package as seen.
         internal static void CaptureCatalog(VarPackage package)
         {
             if (!OptimizerState.IsEnabled || package == null) return;
@@ -167,7 +168,6 @@ namespace VaMMorphOptimizer
                 lock (Sync)
                 {
                     _packages[record.FullPath] = record;
-                    _seen.Add(record.FullPath);
                     _scanned++;
                     _dirty = true;
                 }
