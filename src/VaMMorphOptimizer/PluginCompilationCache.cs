@@ -78,7 +78,6 @@ namespace VaMMorphOptimizer
             }
             catch (Exception ex)
             {
-                state = null;
                 MorphOptimizerPlugin.Log.LogWarning("Plugin compilation reuse skipped; VaM compiles the plugin: " + ex.Message);
                 return true;
             }
