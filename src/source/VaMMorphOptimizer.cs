@@ -296,7 +296,7 @@ namespace VaMMorphOptimizer
             }
         }
 
-        private static bool CacheMatches(string metaPath, string jsonPath, long length)
+        internal static bool CacheMatches(string metaPath, string jsonPath, long length)
         {
             if (!File.Exists(metaPath) || !File.Exists(jsonPath))
                 return false;

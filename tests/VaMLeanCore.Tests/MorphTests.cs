@@ -98,6 +98,7 @@ namespace VaMLeanCore.Tests
             JSONStorableFloat smile = selector.GetFloatJSONParam("morph: Smile");
             Assert.Equal("morph: Smile", smile.name);
             Assert.True(waiting.isDemandActivated);
+            Assert.Contains(waiting, Morphs(female, "_morphs"));
             Assert.Same(waiting.jsonFloat, smile);
             Assert.Same(smile, selector.GetFloatJSONParam("morph: Smile"));
             Assert.Contains("morph: Smile", Traverse.Create(selector).Field("registeredMorphNames").GetValue<HashSet<string>>());

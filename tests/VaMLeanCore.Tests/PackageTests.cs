@@ -72,8 +72,32 @@ namespace VaMLeanCore.Tests
             string second = vam.Run(MorphIndexGame);
             Assert.Contains("Validated morph descriptor index: morphs=2", second);
             Assert.Contains("Morph descriptor fast path: hits=2, fallbacks=0", second);
-            AddMorphPackage(vam, "A.Two.1", "Pout");
+            vam.AddVar("A.Two.1", (Female + "Frown.vmi", VamFolder.Morph("pout", "Pout")), (Female + "Frown.vmb", "x"), ("Custom/Clothing/Female/Bad.vam", "{\"id\":"));
             Assert.DoesNotContain("Validated morph descriptor index", vam.Run(MorphIndexGame));
+            // Its JSON cache could not be rebuilt, so the old one is left: the index must not take Frown from it.
+            vam.Run(PoutGame);
+
+            using VamFolder flat = new VamFolder();
+            flat.AddVar("A.Flat.1", (Female + "Flat.vmi", VamFolder.Morph("flat", "Flat").Replace("\"max\":\"1\"", "\"max\":\"0\"")), (Female + "Flat.vmb", "x"));
+            Assert.Contains("Morph descriptor fast path: hits=1, fallbacks=0", flat.Run(RefusedMorphGame));
+        }
+
+        public static void PoutGame()
+        {
+            FileManager.Refresh();
+            DAZMorphBank bank = new DAZMorphBank { autoImportFolder = "Custom/Atom/Person/Morphs/female" };
+            bank.RefreshPackageMorphs();
+            Assert.NotNull(bank.GetMorphByDisplayName("Pout"));
+        }
+
+        // A morph the bank refuses (min == max) is not reported as imported.
+        public static void RefusedMorphGame()
+        {
+            FileManager.Refresh();
+            DAZMorphBank bank = new DAZMorphBank { autoImportFolder = "Custom/Atom/Person/Morphs/female" };
+            Assert.False(Traverse.Create(bank).Method("RuntimeImportMorph", FileManager.GetFileEntry("A.Flat.1:/" + Female + "Flat.vmi"), false, false, false).GetValue<bool>());
+            Thread.Sleep(1100);
+            PlayerLoop.Frame();
         }
 
         public static void MorphIndexGame()

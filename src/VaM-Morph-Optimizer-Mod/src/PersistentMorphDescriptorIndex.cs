@@ -133,8 +133,7 @@ namespace VaMMorphOptimizer
                 DAZMorph existing = bank.GetMorphByUid(morph.uid);
                 if (existing == null)
                 {
-                    result = true;
-                    bank.AddMorphUsingSubBanks(morph);
+                    result = bank.AddMorphUsingSubBanks(morph);
                 }
                 lock (Sync)
                 {
@@ -247,6 +246,7 @@ namespace VaMMorphOptimizer
         {
             FileInfo info = new FileInfo(package.FullPath);
             string cachePath = Path.Combine(CacheManager.GetPackageJSONCacheDir(), package.Uid + ".vamcachejson");
+            if (!ParallelPackageJsonCacheBuilder.CacheMatches(Path.ChangeExtension(cachePath, ".vamcachemeta"), cachePath, info.Length)) throw new InvalidDataException("Package JSON cache does not match the package");
             JSONClass root = JSON.Parse(File.ReadAllText(cachePath)).AsObject;
             if (root == null) throw new InvalidDataException("Invalid package JSON cache");
             var descriptors = new List<IndexedMorphDescriptor>();

@@ -246,6 +246,10 @@ internal static class MorphFloatParameterLookupPatch
 			{
 				return;
 			}
+			if (morph.morphBank != null)
+			{
+				morph.morphBank.CleanDemandActivatedMorphs();
+			}
 			((JSONStorableParam)morph.jsonFloat).name = name;
 			((JSONStorableParam)morph.jsonFloat).altName = displayName;
 			if (OnlyFavoritesField != null && OnlyFavoritesField.GetValue(selector) is bool onlyFavorites)
