@@ -10,6 +10,7 @@ namespace VaMMorphOptimizer
         private static void Prefix()
         {
             DynamicCatalogFileCache.Invalidate();
+            ParallelPackageJsonCacheBuilder.Reset();
             if (OptimizerState.IsEnabled && MorphOptimizerPlugin.Log != null)
                 MorphOptimizerPlugin.Log.LogInfo("Package index refresh hook entered.");
             PersistentPackageIndex.BeginRefresh();

@@ -30,7 +30,6 @@ namespace VaMMorphOptimizer
             lock (Sync)
             {
                 _seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                Restored.Clear();
                 _restored = _scanned = _metadataRestored = 0;
                 _refreshStarted = Stopwatch.GetTimestamp();
                 if (_packages != null) return;
@@ -248,7 +247,7 @@ namespace VaMMorphOptimizer
         // A restored package opens its zip when one of its entries is first read.
         internal static void EnsureZipOpen(VarPackage package)
         {
-            if (!OptimizerState.IsEnabled || package == null || package.ZipFile != null) return;
+            if (package == null || package.ZipFile != null) return;
             lock (Sync)
             {
                 if (!Restored.Contains(package) || package.ZipFile != null) return;

@@ -111,6 +111,14 @@ namespace VaMMorphOptimizer
             }
         }
 
+        // Each package refresh prepares the packages again, and the morph descriptor index is checked against them anew.
+        internal static void Reset()
+        {
+            lock (PreparationLock)
+                _prepared = false;
+            PersistentMorphDescriptorIndex.Reset();
+        }
+
         private static List<PackageJsonBuildWork> SnapshotAcceptedPackages()
         {
             var packages = FileManager.GetPackages();

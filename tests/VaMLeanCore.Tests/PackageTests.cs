@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using BepInEx.Bootstrap;
 using HarmonyLib;
 using ICSharpCode.SharpZipLib.Zip;
 using MVR.FileManagement;
@@ -80,6 +81,26 @@ namespace VaMLeanCore.Tests
             using VamFolder flat = new VamFolder();
             flat.AddVar("A.Flat.1", (Female + "Flat.vmi", VamFolder.Morph("flat", "Flat").Replace("\"max\":\"1\"", "\"max\":\"0\"")), (Female + "Flat.vmb", "x"));
             Assert.Contains("Morph descriptor fast path: hits=1, fallbacks=0", flat.Run(RefusedMorphGame));
+
+            using VamFolder later = new VamFolder();
+            AddMorphPackage(later, "A.One.1", "Smile");
+            later.AddVar("A.Next.1", (Female + "Smile.vmi", VamFolder.Morph("grinning", "Grinning")), (Female + "Smile.vmb", "x"));
+            later.Run(LaterRefreshGame);
+        }
+
+        // A package replaced before a later refresh in the same session: its morphs come from the new file.
+        public static void LaterRefreshGame()
+        {
+            File.Move("AddonPackages/A.Next.1.var", "next.var");
+            FileManager.Refresh();
+            DAZMorphBank bank = new DAZMorphBank { autoImportFolder = "Custom/Atom/Person/Morphs/female" };
+            bank.RefreshPackageMorphs();
+            Assert.NotNull(bank.GetMorphByDisplayName("Smile"));
+            File.Move("next.var", "AddonPackages/A.One.1.var", true);
+            FileManager.Refresh();
+            bank = new DAZMorphBank { autoImportFolder = "Custom/Atom/Person/Morphs/female" };
+            bank.RefreshPackageMorphs();
+            Assert.NotNull(bank.GetMorphByDisplayName("Grinning"));
         }
 
         public static void PoutGame()
@@ -161,6 +182,13 @@ namespace VaMLeanCore.Tests
                 one.GetJSONCache(Female + "Smile.vmi").ToString() + FileManager.ReadAllText(FileManager.GetFileEntry(one.Path + ":\\Custom\\Clothing\\Female\\Smile\\Smile.vam"));
             if (restored) Assert.Equal(File.ReadAllText("scanned.txt"), state);
             else File.WriteAllText("scanned.txt", state);
+            // An entry of a package restored before a later refresh, and one read with the master switch turned off, still open.
+            FileEntry held = FileManager.GetFileEntry("A.Two.1:/Custom/Clothing/Female/Frown/Frown.vam");
+            FileManager.Refresh();
+            Assert.Equal("{\"id\":\"Frown\"}", FileManager.ReadAllText(held));
+            Chainloader.Plugins[0].Config.SaveOnConfigSet = false;
+            Chainloader.Plugins[0].Config.Bind("General", "Enabled", true, string.Empty).Value = false;
+            Assert.Equal("{}", FileManager.ReadAllText(FileManager.GetFileEntry(one.Path + ":\\Custom\\Clothing\\Female\\Smile\\Smile.vam")));
         }
 
         [Fact]

@@ -72,6 +72,11 @@ namespace VaMMorphOptimizer
             }
         }
 
+        internal static void Reset()
+        {
+            lock (Sync) { _prepared = false; _morphs = null; }
+        }
+
         private static void BuildDeferred(object value)
         {
             DeferredMorphIndexBuild state = (DeferredMorphIndexBuild)value;
