@@ -109,7 +109,7 @@ namespace VaMMorphOptimizer
                     Set(entry, "SlashPath", file.SlashPath); Set(entry, "FullPath", file.FullPath); Set(entry, "FullSlashPath", file.FullSlashPath);
                     Set(entry, "Name", file.Name); Set(entry, "packagedHidePath", file.PackagedHidePath); Set(entry, "packagedFlagPath", file.PackagedFlagPath);
                     Set(entry, "flagBasePath", file.FlagBasePath); Set(entry, "favPath", file.FavPath); Set(entry, "hidePath", file.HidePath);
-                    Set(entry, "LastWriteTime", new DateTime(file.LastWriteTicks)); Set(entry, "Size", file.Size);
+                    Set(entry, "LastWriteTime", DateTime.FromBinary(file.LastWriteTicks)); Set(entry, "Size", file.Size);
                     files.Add(entry);
                     if (file.EntryPath == "meta.json") metaEntry = entry;
                 }
@@ -160,7 +160,7 @@ namespace VaMMorphOptimizer
                             EntryPath = entry.InternalSlashPath, SlashPath = entry.SlashPath, FullPath = entry.FullPath, FullSlashPath = entry.FullSlashPath,
                             Name = entry.Name, PackagedHidePath = (string)Get(entry, "packagedHidePath"), PackagedFlagPath = (string)Get(entry, "packagedFlagPath"),
                             FlagBasePath = entry.flagBasePath, FavPath = entry.favPath, HidePath = entry.hidePath,
-                            LastWriteTicks = entry.LastWriteTime.Ticks, Size = entry.Size
+                            LastWriteTicks = entry.LastWriteTime.ToBinary(), Size = entry.Size
                         });
                     }
                 }

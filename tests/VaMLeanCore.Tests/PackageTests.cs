@@ -162,8 +162,16 @@ namespace VaMLeanCore.Tests
             vam.AddVar("A.One.1", ("meta.json", "{\"licenseType\":\"CC BY\",\"description\":\"One\",\"contentList\":[\"Custom/Atom/Person/Morphs/female/Smile.vmi\"],\"dependencies\":{\"A.Two.1\":{},\"Gone.Pack.1\":{}},\"customOptions\":{\"preloadMorphs\":\"false\"}}"),
                 (Female + "Smile.vmi", VamFolder.Morph("smile", "Smile")), (Female + "Smile.vmb", "x"), ("Custom/Clothing/Female/Smile/Smile.vam", "{}"));
             AddMorphPackage(vam, "A.Two.1", "Frown");
-            Assert.Contains("Package index refresh: packages=2, restored=0, scanned=2, metadata-restored=0, removed=0, written=True", vam.Run(IndexGame));
-            Assert.Contains("Package index refresh: packages=2, restored=2, scanned=0, metadata-restored=2, removed=0, written=False", vam.Run(IndexGame));
+            // A package from a zip tool that stamps its entries with their UTC time.
+            using (ZipOutputStream zip = new ZipOutputStream(File.Create(Path.Combine(vam.Root, "AddonPackages", "A.Stamped.1.var"))))
+            {
+                ZipExtraData extra = new ZipExtraData();
+                extra.AddEntry(new ExtendedUnixData { ModificationTime = new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc), Include = ExtendedUnixData.Flags.ModificationTime });
+                zip.PutNextEntry(new ZipEntry("meta.json") { ExtraData = extra.GetEntryData() });
+                zip.Write(Encoding.UTF8.GetBytes("{}"));
+            }
+            Assert.Contains("Package index refresh: packages=3, restored=0, scanned=3, metadata-restored=0, removed=0, written=True", vam.Run(IndexGame));
+            Assert.Contains("Package index refresh: packages=3, restored=3, scanned=0, metadata-restored=3, removed=0, written=False", vam.Run(IndexGame));
         }
 
         // The first run keeps what VaM holds after a scan; a run on a restored index must hold the same.
@@ -221,7 +229,7 @@ namespace VaMLeanCore.Tests
         // Every field VaM keeps, entries included, but the open zip and the JSON cache.
         private static string Describe(object value)
         {
-            if (value is DateTime time) return time.Ticks.ToString();
+            if (value is DateTime time) return time.ToBinary().ToString();
             if (value == null || value is string || value.GetType().IsValueType) return Convert.ToString(value);
             if (value is IEnumerable items) return "[" + string.Join(",", items.Cast<object>().Select(Describe)) + "]";
             StringBuilder text = new StringBuilder("{");
