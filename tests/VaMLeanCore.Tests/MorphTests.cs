@@ -12,7 +12,7 @@ namespace VaMLeanCore.Tests
     {
         private const string Female = "Custom/Atom/Person/Morphs/female/";
 
-        private static DAZMorphBank Bank(string gender)
+        internal static DAZMorphBank Bank(string gender)
         {
             DAZMorphBank bank = new DAZMorphBank { autoImportFolder = "Custom/Atom/Person/Morphs/" + gender };
             bank.RefreshPackageMorphs();

@@ -93,22 +93,16 @@ namespace VaMLeanCore.Tests
         {
             File.Move("AddonPackages/A.Next.1.var", "next.var");
             FileManager.Refresh();
-            DAZMorphBank bank = new DAZMorphBank { autoImportFolder = "Custom/Atom/Person/Morphs/female" };
-            bank.RefreshPackageMorphs();
-            Assert.NotNull(bank.GetMorphByDisplayName("Smile"));
+            Assert.NotNull(MorphTests.Bank("female").GetMorphByDisplayName("Smile"));
             File.Move("next.var", "AddonPackages/A.One.1.var", true);
             FileManager.Refresh();
-            bank = new DAZMorphBank { autoImportFolder = "Custom/Atom/Person/Morphs/female" };
-            bank.RefreshPackageMorphs();
-            Assert.NotNull(bank.GetMorphByDisplayName("Grinning"));
+            Assert.NotNull(MorphTests.Bank("female").GetMorphByDisplayName("Grinning"));
         }
 
         public static void PoutGame()
         {
             FileManager.Refresh();
-            DAZMorphBank bank = new DAZMorphBank { autoImportFolder = "Custom/Atom/Person/Morphs/female" };
-            bank.RefreshPackageMorphs();
-            Assert.NotNull(bank.GetMorphByDisplayName("Pout"));
+            Assert.NotNull(MorphTests.Bank("female").GetMorphByDisplayName("Pout"));
         }
 
         // A morph the bank refuses (min == max) is not reported as imported.
