@@ -13,7 +13,7 @@
 #define LC_EXPORT __attribute__((visibility("default")))
 #endif
 
-/* The C# structs of src/VaMMorphOptimizer/PluginStorableCatalogCache.cs, field for field. */
+/* The C# structs of src/NativeSkinStructs.cs, field for field. */
 typedef struct
 {
     int vertex;

@@ -79,6 +79,14 @@ namespace VaMMorphOptimizer
         }
     }
 
+    internal struct CatalogFindState
+    {
+        internal bool Eligible;
+        internal bool UsedCache;
+        internal int StartCount;
+        internal string Key;
+    }
+
     [HarmonyPatch(typeof(FileManager), "FindAllFiles")]
     internal static class DynamicCatalogFindAllFilesPatch
     {

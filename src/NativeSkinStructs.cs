@@ -8,14 +8,6 @@ using ICSharpCode.SharpZipLib.Zip;
 
 namespace VaMMorphOptimizer
 {
-    internal struct CatalogFindState
-    {
-        internal bool Eligible;
-        internal bool UsedCache;
-        internal int StartCount;
-        internal string Key;
-    }
-
     internal struct NativeBulge
     {
         public float XPosLeft;
