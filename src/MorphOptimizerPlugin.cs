@@ -16,7 +16,7 @@ using UnityEngine;
 
 namespace VaMMorphOptimizer;
 
-[BepInPlugin("com.pluginauthor.vam.leancore", "VaM LeanCore", "0.8.0")]
+[BepInPlugin(PluginGuid, PluginName, PluginVersion)]
 public sealed class MorphOptimizerPlugin : BaseUnityPlugin
 {
 	public const string PluginGuid = "com.pluginauthor.vam.leancore";
@@ -43,11 +43,11 @@ public sealed class MorphOptimizerPlugin : BaseUnityPlugin
 
 	private void Awake()
 	{
-		Log = base.Logger;
-		PluginEnabled = ((BaseUnityPlugin)this).Config.Bind<bool>("General", "Enabled", true, "Master kill switch. Restart VaM after changing this setting.");
-		Diagnostics = ((BaseUnityPlugin)this).Config.Bind<bool>("General", "Diagnostics", false, "Log morph-bank counts every 10 seconds.");
-		CacheBuilderThreads = ((BaseUnityPlugin)this).Config.Bind<int>("CacheBuilder", "Threads", 4, "Package JSON build workers. 0 uses half the logical processors; valid range 0-64. Restart VaM after changing this setting.");
-		PreloadPackageWhitelist = ((BaseUnityPlugin)this).Config.Bind<string>("Compatibility", "PreloadPackageWhitelist", string.Empty, "Comma- or semicolon-separated exact package group names that may retain preloadMorphs=true.");
+		Log = Logger;
+		PluginEnabled = Config.Bind("General", "Enabled", true, "Master kill switch. Restart VaM after changing this setting.");
+		Diagnostics = Config.Bind("General", "Diagnostics", false, "Log morph-bank counts every 10 seconds.");
+		CacheBuilderThreads = Config.Bind("CacheBuilder", "Threads", 4, "Package JSON build workers. 0 uses half the logical processors; valid range 0-64. Restart VaM after changing this setting.");
+		PreloadPackageWhitelist = Config.Bind("Compatibility", "PreloadPackageWhitelist", string.Empty, "Comma- or semicolon-separated exact package group names that may retain preloadMorphs=true.");
 		RemoveDevelopmentConfiguration();
 		OptimizerState.RebuildWhitelist(PreloadPackageWhitelist.Value);
 		PreloadPackageWhitelist.SettingChanged += delegate
@@ -56,19 +56,19 @@ public sealed class MorphOptimizerPlugin : BaseUnityPlugin
 		};
 		if (!OptimizerState.IsEnabled)
 		{
-			((BaseUnityPlugin)this).Logger.LogInfo((object)"VaM LeanCore 0.8.0 is disabled by configuration. No runtime patches or accelerators were installed.");
+			Logger.LogInfo(PluginName + " " + PluginVersion + " is disabled by configuration. No runtime patches or accelerators were installed.");
 			return;
 		}
-		_harmony = new Harmony("com.pluginauthor.vam.leancore");
+		_harmony = new Harmony(PluginGuid);
 		_harmony.PatchAll(typeof(MorphOptimizerPlugin).Assembly);
-		_nativeSkinActive = NativeSkinRuntime.Initialize(((BaseUnityPlugin)this).Logger, "com.pluginauthor.vam.leancore");
+		_nativeSkinActive = NativeSkinRuntime.Initialize(Logger, PluginGuid);
 		_nextDiagnosticTime = Time.realtimeSinceStartup + 10f;
-		((BaseUnityPlugin)this).Logger.LogInfo((object)"VaM LeanCore 0.8.0 loaded. Morph demand loading, parallel package JSON preparation, fast package indexing, native skin acceleration, and isolated persistent/repeated plugin compilation reuse are active when the master switch is enabled. No game assemblies are replaced.");
+		Logger.LogInfo(PluginName + " " + PluginVersion + " loaded. Morph demand loading, parallel package JSON preparation, fast package indexing, native skin acceleration, and isolated persistent/repeated plugin compilation reuse are active when the master switch is enabled. No game assemblies are replaced.");
 	}
 
 	private void RemoveDevelopmentConfiguration()
 	{
-		ConfigDefinition[] definitions = new ConfigDefinition[15]
+		ConfigDefinition[] definitions = new ConfigDefinition[]
 		{
 			new ConfigDefinition("DemandLoading", "OverridePreloadMorphs"),
 			new ConfigDefinition("DemandLoading", "ActivateFavorites"),
@@ -86,16 +86,16 @@ public sealed class MorphOptimizerPlugin : BaseUnityPlugin
 			new ConfigDefinition("Profiling", "ColdStartProfiling"),
 			new ConfigDefinition("Profiling", "PhysicsProfileReportSeconds")
 		};
-		bool saveOnConfigSet = ((BaseUnityPlugin)this).Config.SaveOnConfigSet;
+		bool saveOnConfigSet = Config.SaveOnConfigSet;
 		bool changed = false;
-		((BaseUnityPlugin)this).Config.SaveOnConfigSet = false;
+		Config.SaveOnConfigSet = false;
 		try
 		{
 			PropertyInfo property = typeof(ConfigFile).GetProperty("OrphanedEntries", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-			IDictionary orphanedEntries = ((property != null) ? (property.GetValue(((BaseUnityPlugin)this).Config, null) as IDictionary) : null);
+			IDictionary orphanedEntries = property != null ? property.GetValue(Config, null) as IDictionary : null;
 			for (int i = 0; i < definitions.Length; i++)
 			{
-				changed |= ((BaseUnityPlugin)this).Config.Remove(definitions[i]);
+				changed |= Config.Remove(definitions[i]);
 				if (orphanedEntries != null && orphanedEntries.Contains(definitions[i]))
 				{
 					orphanedEntries.Remove(definitions[i]);
@@ -104,12 +104,12 @@ public sealed class MorphOptimizerPlugin : BaseUnityPlugin
 			}
 			if (changed)
 			{
-				((BaseUnityPlugin)this).Config.Save();
+				Config.Save();
 			}
 		}
 		finally
 		{
-			((BaseUnityPlugin)this).Config.SaveOnConfigSet = saveOnConfigSet;
+			Config.SaveOnConfigSet = saveOnConfigSet;
 		}
 	}
 
@@ -119,7 +119,7 @@ public sealed class MorphOptimizerPlugin : BaseUnityPlugin
 		PackageJsonCacheDemandLoader.OnFrame(realtimeSinceStartup);
 		PersistentMorphDescriptorIndex.OnFrame();
 		PluginCompilationCache.OnFrame();
-		if (OptimizerState.IsEnabled && Diagnostics != null && Diagnostics.Value && !(realtimeSinceStartup < _nextDiagnosticTime))
+		if (OptimizerState.IsEnabled && Diagnostics != null && Diagnostics.Value && realtimeSinceStartup >= _nextDiagnosticTime)
 		{
 			_nextDiagnosticTime = realtimeSinceStartup + 10f;
 			OptimizerDiagnostics.LogSnapshot();
@@ -172,8 +172,7 @@ internal static class OptimizerState
 		HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		if (!string.IsNullOrEmpty(value))
 		{
-			string[] parts = value.Split(new char[4] { ',', ';', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-			foreach (string part in parts)
+			foreach (string part in value.Split(new char[] { ',', ';', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
 			{
 				string trimmed = part.Trim();
 				if (trimmed.Length != 0)
@@ -220,19 +219,19 @@ internal static class MorphFloatParameterLookupPatch
 		}
 		bool otherGender;
 		string displayName;
-		if (name.StartsWith("morph: ", StringComparison.Ordinal))
+		if (name.StartsWith(CurrentGenderPrefix, StringComparison.Ordinal))
 		{
 			otherGender = false;
-			displayName = name.Substring("morph: ".Length);
+			displayName = name.Substring(CurrentGenderPrefix.Length);
 		}
 		else
 		{
-			if (!name.StartsWith("morphOtherGender: ", StringComparison.Ordinal))
+			if (!name.StartsWith(OtherGenderPrefix, StringComparison.Ordinal))
 			{
 				return;
 			}
 			otherGender = true;
-			displayName = name.Substring("morphOtherGender: ".Length);
+			displayName = name.Substring(OtherGenderPrefix.Length);
 		}
 		if (displayName.Length == 0)
 		{
@@ -240,8 +239,8 @@ internal static class MorphFloatParameterLookupPatch
 		}
 		try
 		{
-			GenerateDAZMorphsControlUI controlUI = (otherGender ? selector.morphsControlUIOtherGender : selector.morphsControlUI);
-			DAZMorph morph = ((controlUI == null) ? null : controlUI.GetMorphByDisplayName(displayName));
+			GenerateDAZMorphsControlUI controlUI = otherGender ? selector.morphsControlUIOtherGender : selector.morphsControlUI;
+			DAZMorph morph = controlUI == null ? null : controlUI.GetMorphByDisplayName(displayName);
 			if (morph == null || morph.jsonFloat == null)
 			{
 				return;
@@ -250,14 +249,14 @@ internal static class MorphFloatParameterLookupPatch
 			{
 				morph.morphBank.CleanDemandActivatedMorphs();
 			}
-			((JSONStorableParam)morph.jsonFloat).name = name;
-			((JSONStorableParam)morph.jsonFloat).altName = displayName;
+			morph.jsonFloat.name = name;
+			morph.jsonFloat.altName = displayName;
 			if (OnlyFavoritesField != null && OnlyFavoritesField.GetValue(selector) is bool onlyFavorites)
 			{
-				((JSONStorableParam)morph.jsonFloat).hidden = onlyFavorites && !morph.favorite;
+				morph.jsonFloat.hidden = onlyFavorites && !morph.favorite;
 			}
-			((JSONStorable)selector).RegisterFloat(morph.jsonFloat);
-			HashSet<string> registeredNames = ((RegisteredMorphNamesField == null) ? null : (RegisteredMorphNamesField.GetValue(selector) as HashSet<string>));
+			selector.RegisterFloat(morph.jsonFloat);
+			HashSet<string> registeredNames = RegisteredMorphNamesField == null ? null : RegisteredMorphNamesField.GetValue(selector) as HashSet<string>;
 			if (registeredNames == null && RegisteredMorphNamesField != null)
 			{
 				registeredNames = new HashSet<string>();
@@ -274,7 +273,7 @@ internal static class MorphFloatParameterLookupPatch
 		{
 			if (MorphOptimizerPlugin.Log != null)
 			{
-				MorphOptimizerPlugin.Log.LogError((object)("Morph parameter demand activation failed for " + name + ": " + ex));
+				MorphOptimizerPlugin.Log.LogError("Morph parameter demand activation failed for " + name + ": " + ex);
 			}
 		}
 	}
@@ -298,7 +297,7 @@ internal static class FavoriteIndex
 		{
 			return EmptyNames();
 		}
-		DateTime lastWriteUtc = (Directory.Exists(favoriteDirectory) ? Directory.GetLastWriteTimeUtc(favoriteDirectory) : DateTime.MinValue);
+		DateTime lastWriteUtc = Directory.Exists(favoriteDirectory) ? Directory.GetLastWriteTimeUtc(favoriteDirectory) : DateTime.MinValue;
 		lock (CacheLock)
 		{
 			if (Cache.TryGetValue(favoriteDirectory, out var cached) && cached.LastWriteUtc == lastWriteUtc)
@@ -309,20 +308,18 @@ internal static class FavoriteIndex
 		HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		if (Directory.Exists(favoriteDirectory))
 		{
-			string[] files = Directory.GetFiles(favoriteDirectory, "*.fav", SearchOption.TopDirectoryOnly);
-			foreach (string path in files)
+			foreach (string path in Directory.GetFiles(favoriteDirectory, "*.fav", SearchOption.TopDirectoryOnly))
 			{
 				names.Add(Path.GetFileNameWithoutExtension(path));
 			}
 		}
 		lock (CacheLock)
 		{
-			FavoriteDirectoryIndex entry = new FavoriteDirectoryIndex
+			Cache[favoriteDirectory] = new FavoriteDirectoryIndex
 			{
 				LastWriteUtc = lastWriteUtc,
 				Names = names
 			};
-			Cache[favoriteDirectory] = entry;
 		}
 		return names;
 	}
@@ -347,14 +344,14 @@ internal static class FavoriteIndex
 		}
 		try
 		{
-			string path = bank.autoImportFolder.TrimEnd(new char[2] { '/', '\\' }) + "/favorites";
+			string path = bank.autoImportFolder.TrimEnd(new char[] { '/', '\\' }) + "/favorites";
 			return Path.GetFullPath(FileManager.GetFullPath(path));
 		}
 		catch (Exception ex)
 		{
 			if (MorphOptimizerPlugin.Log != null)
 			{
-				MorphOptimizerPlugin.Log.LogWarning((object)("Could not resolve favorite directory: " + ex.Message));
+				MorphOptimizerPlugin.Log.LogWarning("Could not resolve favorite directory: " + ex.Message);
 			}
 			return null;
 		}
@@ -423,7 +420,7 @@ internal static class RefreshPackageMorphsPatch
 	{
 		OptimizerState.PackageRefreshes++;
 		OptimizerState.PackageRefreshTicks += Stopwatch.GetTimestamp() - __state;
-		if (!OptimizerState.IsEnabled || !(__instance != null))
+		if (!OptimizerState.IsEnabled || __instance == null)
 		{
 			return;
 		}
@@ -435,7 +432,7 @@ internal static class RefreshPackageMorphsPatch
 		{
 			if (MorphOptimizerPlugin.Log != null)
 			{
-				MorphOptimizerPlugin.Log.LogError((object)("Favorite activation failed for " + __instance.autoImportFolder + ": " + ex));
+				MorphOptimizerPlugin.Log.LogError("Favorite activation failed for " + __instance.autoImportFolder + ": " + ex);
 			}
 		}
 	}
@@ -478,7 +475,7 @@ internal static class RefreshPackageMorphsPatch
 			OptimizerState.FavoriteActivations += activated;
 			if (MorphOptimizerPlugin.Diagnostics != null && MorphOptimizerPlugin.Diagnostics.Value && MorphOptimizerPlugin.Log != null)
 			{
-				MorphOptimizerPlugin.Log.LogInfo((object)$"Activated {activated} favorite morphs for {bank.autoImportFolder}.");
+				MorphOptimizerPlugin.Log.LogInfo($"Activated {activated} favorite morphs for {bank.autoImportFolder}.");
 			}
 		}
 	}
@@ -488,7 +485,7 @@ internal static class MorphFavoriteInitializationPatch
 {
 	private static void Postfix(DAZMorph __instance)
 	{
-		if (OptimizerState.IsEnabled && __instance != null && !(__instance.morphBank == null))
+		if (OptimizerState.IsEnabled && __instance != null && __instance.morphBank != null)
 		{
 			HashSet<string> names = FavoriteIndex.GetNames(__instance.morphBank);
 			if (names.Contains(__instance.resolvedDisplayName))
@@ -545,12 +542,12 @@ internal static class OptimizerDiagnostics
 					waitingCount += unactivatedMorphs.Count;
 				}
 			}
-			double refreshMilliseconds = (double)OptimizerState.PackageRefreshTicks * 1000.0 / (double)Stopwatch.Frequency;
-			MorphOptimizerPlugin.Log.LogInfo((object)$"Morph optimizer: banks={banks.Length}, active={activeCount}, demand-waiting={waitingCount}, favorite-flags={favoriteCount}, favorite-activations={OptimizerState.FavoriteActivations}, parameter-lookup-activations={OptimizerState.ParameterLookupActivations}, overridden-preload-queries={OptimizerState.OverriddenPreloadQueries}, package-refreshes={OptimizerState.PackageRefreshes}, refresh-ms-total={refreshMilliseconds.ToString("F1")}, managed-MB={((double)GC.GetTotalMemory(forceFullCollection: false) / 1048576.0).ToString("F1")}");
+			double refreshMilliseconds = OptimizerState.PackageRefreshTicks * 1000.0 / Stopwatch.Frequency;
+			MorphOptimizerPlugin.Log.LogInfo($"Morph optimizer: banks={banks.Length}, active={activeCount}, demand-waiting={waitingCount}, favorite-flags={favoriteCount}, favorite-activations={OptimizerState.FavoriteActivations}, parameter-lookup-activations={OptimizerState.ParameterLookupActivations}, overridden-preload-queries={OptimizerState.OverriddenPreloadQueries}, package-refreshes={OptimizerState.PackageRefreshes}, refresh-ms-total={refreshMilliseconds.ToString("F1")}, managed-MB={(GC.GetTotalMemory(forceFullCollection: false) / 1048576.0).ToString("F1")}");
 		}
 		catch (Exception ex)
 		{
-			MorphOptimizerPlugin.Log.LogWarning((object)("Diagnostics snapshot failed: " + ex.Message));
+			MorphOptimizerPlugin.Log.LogWarning("Diagnostics snapshot failed: " + ex.Message);
 		}
 	}
 }
@@ -593,7 +590,7 @@ internal static class PackageJsonCacheDemandLoader
 		}
 		if (MorphOptimizerPlugin.Log != null)
 		{
-			MorphOptimizerPlugin.Log.LogInfo((object)("Deferred global package JSON cache sweep #" + skippedSweeps + "; prepared cache files will parse through VaM on first use."));
+			MorphOptimizerPlugin.Log.LogInfo("Deferred global package JSON cache sweep #" + skippedSweeps + "; prepared cache files will parse through VaM on first use.");
 		}
 		return true;
 	}
@@ -620,7 +617,7 @@ internal static class PackageJsonCacheDemandLoader
 		{
 			if (MorphOptimizerPlugin.Log != null)
 			{
-				MorphOptimizerPlugin.Log.LogWarning((object)("Demand package JSON cache load failed for " + package.Uid + ": " + ex.Message));
+				MorphOptimizerPlugin.Log.LogWarning("Demand package JSON cache load failed for " + package.Uid + ": " + ex.Message);
 			}
 		}
 		finally
@@ -636,9 +633,9 @@ internal static class PackageJsonCacheDemandLoader
 					_slowestUid = package.Uid ?? string.Empty;
 				}
 			}
-			if ((double)elapsed * 1000.0 / (double)Stopwatch.Frequency >= 100.0 && MorphOptimizerPlugin.Log != null)
+			if (elapsed * 1000.0 / Stopwatch.Frequency >= 100.0 && MorphOptimizerPlugin.Log != null)
 			{
-				MorphOptimizerPlugin.Log.LogInfo((object)("Demand package JSON cache: " + package.Uid + " loaded in " + ((double)elapsed * 1000.0 / (double)Stopwatch.Frequency).ToString("F1") + " ms."));
+				MorphOptimizerPlugin.Log.LogInfo("Demand package JSON cache: " + package.Uid + " loaded in " + (elapsed * 1000.0 / Stopwatch.Frequency).ToString("F1") + " ms.");
 			}
 		}
 	}
@@ -678,7 +675,7 @@ internal static class PackageJsonCacheDemandLoader
 		}
 		if (MorphOptimizerPlugin.Log != null)
 		{
-			MorphOptimizerPlugin.Log.LogInfo((object)$"Package JSON demand cache: skipped-sweeps={skippedSweeps}, loaded-packages={demandLoads}, total-ms={((double)demandTicks * 1000.0 / (double)Stopwatch.Frequency).ToString("F1")}, slowest-ms={((double)slowestTicks * 1000.0 / (double)Stopwatch.Frequency).ToString("F1")}, slowest={slowestUid}.");
+			MorphOptimizerPlugin.Log.LogInfo($"Package JSON demand cache: skipped-sweeps={skippedSweeps}, loaded-packages={demandLoads}, total-ms={(demandTicks * 1000.0 / Stopwatch.Frequency).ToString("F1")}, slowest-ms={(slowestTicks * 1000.0 / Stopwatch.Frequency).ToString("F1")}, slowest={slowestUid}.");
 		}
 	}
 }
