@@ -18,15 +18,15 @@ namespace VaMMorphOptimizer
             {
                 return false;
             }
-            string n = dir.Replace('\\', '/').Trim('/');
-            if (!string.Equals(n, "Custom/Clothing/Female", StringComparison.OrdinalIgnoreCase) &&
-                !string.Equals(n, "Custom/Clothing/Male", StringComparison.OrdinalIgnoreCase) &&
-                !string.Equals(n, "Custom/Hair/Female", StringComparison.OrdinalIgnoreCase) &&
-                !string.Equals(n, "Custom/Hair/Male", StringComparison.OrdinalIgnoreCase))
+            string normalized = dir.Replace('\\', '/').Trim('/');
+            if (!string.Equals(normalized, "Custom/Clothing/Female", StringComparison.OrdinalIgnoreCase) &&
+                !string.Equals(normalized, "Custom/Clothing/Male", StringComparison.OrdinalIgnoreCase) &&
+                !string.Equals(normalized, "Custom/Hair/Female", StringComparison.OrdinalIgnoreCase) &&
+                !string.Equals(normalized, "Custom/Hair/Male", StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
-            key = n;
+            key = normalized;
             return true;
         }
 

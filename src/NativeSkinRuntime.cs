@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -198,8 +200,7 @@ namespace VaMMorphOptimizer
     {
         private static readonly object Sync = new object();
         private static volatile SkinContext[] _contexts = new SkinContext[0];
-        private static readonly System.Collections.Generic.List<SkinContext> AllContexts
-            = new System.Collections.Generic.List<SkinContext>();
+        private static readonly List<SkinContext> AllContexts = new List<SkinContext>();
         private static ManualLogSource _log;
         private static bool _replace;
         private static bool _validate;
@@ -232,14 +233,12 @@ namespace VaMMorphOptimizer
             {
                 context = Find(instance, nodes);
                 if (context != null) return context;
-                System.Diagnostics.Stopwatch timer = System.Diagnostics.Stopwatch.StartNew();
+                Stopwatch timer = Stopwatch.StartNew();
                 SkinContext created = Build(instance, nodes, numBones);
                 if (created == null) return null;
                 SkinContext[] current = _contexts;
-                System.Collections.Generic.List<SkinContext> next
-                    = new System.Collections.Generic.List<SkinContext>();
-                System.Collections.Generic.List<SkinContext> retiredContexts
-                    = new System.Collections.Generic.List<SkinContext>();
+                List<SkinContext> next = new List<SkinContext>();
+                List<SkinContext> retiredContexts = new List<SkinContext>();
                 for (int i = 0; i < current.Length; ++i)
                 {
                     if (ReferenceEquals(current[i].Instance, instance))
@@ -495,7 +494,7 @@ namespace VaMMorphOptimizer
             {
                 if (__state.Expected == null || ___workingVerts == null) return;
                 float max = 0f;
-                int count = -1;
+                int worstIndex = -1;
                 int stop = Math.Min(__state.Stop, ___workingVerts.Length - 1);
                 for (int index = Math.Max(0, __state.Start); index <= stop; ++index)
                 {
@@ -506,7 +505,7 @@ namespace VaMMorphOptimizer
                     if (float.IsNaN(distance) || distance > max)
                     {
                         max = distance;
-                        count = index;
+                        worstIndex = index;
                     }
                 }
                 if (!float.IsNaN(max) && max <= 0.00002f)
@@ -519,7 +518,7 @@ namespace VaMMorphOptimizer
                 else
                 {
                     Interlocked.Increment(ref __state.Context.ValidationFailures);
-                    Disable(__state.Context, "validation mismatch at vertex " + count
+                    Disable(__state.Context, "validation mismatch at vertex " + worstIndex
                         + ", maxError=" + max.ToString("G9"));
                 }
             }
@@ -536,13 +535,11 @@ namespace VaMMorphOptimizer
 
         private static void RetirePostfix(DAZSkinV2 __instance)
         {
-            System.Collections.Generic.List<SkinContext> retired
-                = new System.Collections.Generic.List<SkinContext>();
+            List<SkinContext> retired = new List<SkinContext>();
             lock (Sync)
             {
                 SkinContext[] contexts = _contexts;
-                System.Collections.Generic.List<SkinContext> next
-                    = new System.Collections.Generic.List<SkinContext>();
+                List<SkinContext> next = new List<SkinContext>();
                 for (int index = 0; index < contexts.Length; ++index)
                 {
                     if (ReferenceEquals(contexts[index].Instance, __instance))

@@ -51,7 +51,7 @@ namespace VaMMorphOptimizer
     }
 
     [HarmonyPatch(typeof(VarFileEntryStream), MethodType.Constructor,
-        new System.Type[] { typeof(VarFileEntry) })]
+        new Type[] { typeof(VarFileEntry) })]
     internal static class PackageIndexLazyZipPatch
     {
         private static void Prefix(VarFileEntry __0)
