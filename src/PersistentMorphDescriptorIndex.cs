@@ -212,7 +212,7 @@ namespace VaMMorphOptimizer
             Thread[] threads = new Thread[workers];
             for (int i = 0; i < threads.Length; i++)
             {
-                threads[i] = new Thread(BuildWorker) { IsBackground = false, Name = "VaM-Morph-Index-" + (i + 1) };
+                threads[i] = new Thread(BuildWorker) { IsBackground = true, Name = "VaM-Morph-Index-" + (i + 1) };
                 threads[i].Start(state);
             }
             for (int i = 0; i < threads.Length; i++) threads[i].Join();

@@ -77,6 +77,9 @@ namespace VaMLeanCore.Tests
             Assert.DoesNotContain("Validated morph descriptor index", vam.Run(MorphIndexGame));
             // Its JSON cache could not be rebuilt, so the old one is left: the index must not take Frown from it.
             vam.Run(PoutGame);
+            System.Diagnostics.Stopwatch quit = System.Diagnostics.Stopwatch.StartNew();
+            vam.Run(QuitDuringIndexBuildGame);
+            Assert.True(quit.Elapsed.TotalSeconds < 20, "the game waited for the background morph index build to quit");
 
             using VamFolder flat = new VamFolder();
             flat.AddVar("A.Flat.1", (Female + "Flat.vmi", VamFolder.Morph("flat", "Flat").Replace("\"max\":\"1\"", "\"max\":\"0\"")), (Female + "Flat.vmb", "x"));
@@ -97,6 +100,22 @@ namespace VaMLeanCore.Tests
             File.Move("next.var", "AddonPackages/A.One.1.var", true);
             FileManager.Refresh();
             Assert.NotNull(MorphTests.Bank("female").GetMorphByDisplayName("Grinning"));
+        }
+
+        private static readonly ManualResetEventSlim IndexBuildReading = new ManualResetEventSlim();
+
+        // The user quits while the background morph index build is still reading the packages' caches.
+        public static void QuitDuringIndexBuildGame()
+        {
+            new Harmony("tests").Patch(AccessTools.Method("VaMMorphOptimizer.PersistentMorphDescriptorIndex:ReadPackageCache"), new HarmonyMethod(typeof(PackageTests), nameof(SlowRead)));
+            FileManager.Refresh();
+            Assert.True(IndexBuildReading.Wait(10000));
+        }
+
+        public static void SlowRead()
+        {
+            IndexBuildReading.Set();
+            Thread.Sleep(30000);
         }
 
         public static void PoutGame()
